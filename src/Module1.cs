@@ -98,11 +98,9 @@ namespace ConsoleJobScripter
                 // The job name goes into the file name, so characters Windows forbids in file
                 // names are replaced first; the original name is still written in the header.
                 string jobName = StrFormatForFileName(server.JobServer.Jobs[cntr].Name.ToString());
-                // Date and time parts are appended without zero padding, so the name is not
-                // fixed-width and can be ambiguous: month 1 with day 12 and month 11 with day 2
-                // both give "112". Each part reads the clock separately, so a tick between reads
-                // can mix two moments.
-                fileName = path + "\\" + server.Name.ToString() + "_" + jobName.ToString() + "_" + DateAndTime.Now.Year.ToString() + DateAndTime.Now.Month.ToString() + DateAndTime.Now.Day.ToString() + "_" + DateAndTime.Now.Hour.ToString() + DateAndTime.Now.Minute.ToString() + DateAndTime.Now.Second.ToString() + ".txt";
+                // The clock is read once and written zero-padded in the Gregorian calendar, so the
+                // name is fixed-width: yyyyMMdd_HHmmss.
+                fileName = path + "\\" + server.Name.ToString() + "_" + jobName.ToString() + "_" + DateAndTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt";
                 System.IO.StreamWriter strm;
 
                 // Script() returns the job definition as a list of strings, one T-SQL batch per

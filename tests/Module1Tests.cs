@@ -70,7 +70,7 @@ namespace ConsoleJobScripter.Tests
             Assert.Contains("1) Second", output);
             string[] files = System.IO.Directory.GetFiles(jobs).OrderBy(f => f).ToArray();
             Assert.Equal(2, files.Length);
-            Assert.StartsWith("testhost_Copy_ A_B_", System.IO.Path.GetFileName(files[0]));
+            Assert.Matches("^testhost_Copy_ A_B_[0-9]{8}_[0-9]{6}\\.txt$", System.IO.Path.GetFileName(files[0]));
             string[] lines = System.IO.File.ReadAllLines(files[0]);
             Assert.Equal("-- DB Server: testhost - SQL server Version: 14.0", lines[0]);
             Assert.Equal("-- Job Name(0): Copy: A/B", lines[1]);
