@@ -101,15 +101,15 @@ namespace ConsoleJobScripter
                 // The clock is read once and written zero-padded in the Gregorian calendar, so the
                 // name is fixed-width: yyyyMMdd_HHmmss.
                 fileName = path + "\\" + server.Name.ToString() + "_" + jobName.ToString() + "_" + DateAndTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt";
-                System.IO.StreamWriter strm;
+                System.IO.StreamWriter strm = null;
 
-                // Script() returns the job definition as a list of strings, one T-SQL batch per
-                // entry.
-                jobscript = server.JobServer.Jobs[cntr].Script();
                 // A failure on one job is reported and the loop moves on to the next, so one bad
-                // file does not stop the run.
+                // job or file does not stop the run.
                 try
                 {
+                    // Script() returns the job definition as a list of strings, one T-SQL batch per
+                    // entry.
+                    jobscript = server.JobServer.Jobs[cntr].Script();
                     strm = System.IO.File.CreateText(fileName);
                     strm.WriteLine("-- DB Server: " + server.Name.ToString() + " - SQL server Version: " + server.Information.VersionString);
                     strm.WriteLine("-- Job Name(" + cntr.ToString() + "): " + server.JobServer.Jobs[cntr].Name.ToString());
@@ -128,6 +128,18 @@ namespace ConsoleJobScripter
                 catch (Exception ex)
                 {
                     Console.Write("JobScripter encountered a problem creating the file:" + "\r\n" + "    '" + fileName + "'" + "\r\n" + "Please refer the error message below:" + "\r\n" + ex.ToString());
+                    // The file is closed here too, so a failed write does not leave it open; closing
+                    // it may fail again on the same fault, which has been reported just above.
+                    if (strm != null)
+                    {
+                        try
+                        {
+                            strm.Dispose();
+                        }
+                        catch (System.IO.IOException)
+                        {
+                        }
+                    }
                 }
 
                 cntr = cntr + 1;

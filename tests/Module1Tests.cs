@@ -98,6 +98,19 @@ namespace ConsoleJobScripter.Tests
         }
 
         [Fact]
+        public void JobThatFailsToScriptIsReportedAndRunGoesOn()
+        {
+            System.IO.File.WriteAllText(System.IO.Path.Combine(temp, "badhost.xml"),
+                "<server version=\"14.0\"><job name=\"Broken\" enabled=\"x\" /><job name=\"Second\" enabled=\"0\" /></server>");
+
+            string output = Run("badhost", temp);
+
+            Assert.Contains("encountered a problem creating the file", output);
+            string[] files = System.IO.Directory.GetFiles(System.IO.Path.Combine(temp, "badhost", "Jobs"));
+            Assert.StartsWith("badhost_Second_", System.IO.Path.GetFileName(Assert.Single(files)));
+        }
+
+        [Fact]
         public void FileNameForbiddenCharactersBecomeUnderscores()
         {
             Assert.Equal("a_b_c_d_e_f_g_h_i_ j.k", Module1.StrFormatForFileName("a\\b/c:d*e?f\"g<h>i| j.k"));
