@@ -31,7 +31,7 @@ namespace ConsoleJobScripter
             Server server;
             string path;
             int cntr;
-            System.Collections.Specialized.StringCollection jobscript = new System.Collections.Specialized.StringCollection();
+            System.Collections.Specialized.StringCollection jobscript;
             int jobCount;
             string fileName;
 
@@ -61,7 +61,7 @@ namespace ConsoleJobScripter
             Console.Title = "ConsoleJobScripter.exe is working, please wait...";
 
             server = new Server(args[0]);
-            path = new string(args[1].ToCharArray());
+            path = args[1];
             if (path.EndsWith("\\"))
             {
                 path = path.Substring(0, path.Length - 1);
