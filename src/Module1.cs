@@ -97,10 +97,10 @@ namespace ConsoleJobScripter
                 Console.WriteLine(cntr.ToString() + ") " + server.JobServer.Jobs[cntr].Name);
                 // The job name goes into the file name, so characters Windows forbids in file
                 // names are replaced first; the original name is still written in the header.
-                string jobName = StrFormatForFileName(server.JobServer.Jobs[cntr].Name.ToString());
+                string jobName = StrFormatForFileName(server.JobServer.Jobs[cntr].Name);
                 // The clock is read once and written zero-padded in the Gregorian calendar, so the
                 // name is fixed-width: yyyyMMdd_HHmmss.
-                fileName = path + "\\" + server.Name.ToString() + "_" + jobName.ToString() + "_" + DateAndTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt";
+                fileName = path + "\\" + server.Name + "_" + jobName + "_" + DateAndTime.Now.ToString("yyyyMMdd_HHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".txt";
                 System.IO.StreamWriter strm = null;
 
                 // A failure on one job is reported and the loop moves on to the next, so one bad
@@ -111,8 +111,8 @@ namespace ConsoleJobScripter
                     // entry.
                     jobscript = server.JobServer.Jobs[cntr].Script();
                     strm = System.IO.File.CreateText(fileName);
-                    strm.WriteLine("-- DB Server: " + server.Name.ToString() + " - SQL server Version: " + server.Information.VersionString);
-                    strm.WriteLine("-- Job Name(" + cntr.ToString() + "): " + server.JobServer.Jobs[cntr].Name.ToString());
+                    strm.WriteLine("-- DB Server: " + server.Name + " - SQL server Version: " + server.Information.VersionString);
+                    strm.WriteLine("-- Job Name(" + cntr.ToString() + "): " + server.JobServer.Jobs[cntr].Name);
                     strm.WriteLine("-- Script generated using ConsoleJobScripter at " + DateAndTime.Now.ToString());
                     strm.WriteLine("----------------------------------------------------------------------------");
 
